@@ -12,7 +12,6 @@ using EPiServer.Cms.Shell;
 using EPiServer.DataAbstraction;
 using EPiServer.Security;
 using ImageVault.Client;
-using ImageVault.Client.Serialization;
 using ImageVault.EPiServer;
 using Brirazo.ImageVaultMigration.Controllers;
 using Brirazo.ImageVaultMigration.Service;

@@ -123,17 +123,17 @@ namespace Brirazo.ImageVaultMigration.PropertyUpdate
                         {
                             logger.LogInformation($"{migrationResult.JobId} - On-demand migrating media id={originalValue.Id} for content {contentReference} property {propertyDefinition.Name}");
 
-                            // isBlockContent receives isMediaAttributeProperty, which is always
+                            // hasMappedProperty receives isMediaAttributeProperty, which is always
                             // true here because properties without a companion name were skipped
                             // above.
                             imageVaultMediaItemMigrator.MigrateItem(
                                 targetType: settings.TargetType,
-                                fileId: originalValue.Id,
+                                mediaItemId: originalValue.Id,
                                 folderId: settings.FolderId,
-                                previousMappings: mappings,
-                                matchByName: settings.MatchAssetsByName,
+                                mappings: mappings,
+                                matchAssetsByName: settings.MatchAssetsByName,
                                 dryRun: settings.DryRun,
-                                isBlockContent: isMediaAttributeProperty,
+                                hasMappedProperty: isMediaAttributeProperty,
                                 vaults: vaults);
                         }
                         else

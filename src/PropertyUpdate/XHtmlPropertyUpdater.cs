@@ -20,8 +20,6 @@ using EPiServer.Web;
 using EPiServer.Web.Routing;
 using HtmlAgilityPack;
 using ImageVault.Common.Data;
-using ImageVault.Common.Services;
-using ImageVault.EPiServer.Common;
 using Microsoft.Extensions.Logging;
 using Brirazo.ImageVaultMigration.Controllers;
 using Brirazo.ImageVaultMigration.Service;

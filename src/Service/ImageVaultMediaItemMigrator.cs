@@ -9,7 +9,6 @@
 using EPiServer.Core;
 using ImageVault.Client.Configuration;
 using ImageVault.Common.Data;
-using ImageVault.Common.Services;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Brirazo.ImageVaultMigration.Controllers;

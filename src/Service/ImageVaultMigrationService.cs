@@ -320,8 +320,7 @@ namespace Brirazo.ImageVaultMigration.Service
 					// usages accumulates across updaters, so this checks everything found so far,
 					// and isDirty is never cleared. One migrated property, or any updater forcing
 					// an update, is enough to trigger a save.
-					if (updaterResult.ForceUpdate || usages.Any(x => x.PropertyMigrationStatus is
-						    PropertyMigrationStatus.ComponentMigrated or PropertyMigrationStatus.ImageVaultMigrated))
+					if (updaterResult.ForceUpdate || usages.Any(x => x.PropertyMigrationStatus == PropertyMigrationStatus.Success))
 					{
 						// If any action has been performed, and not just a scan, mark as dirty so the content is saved
 						isDirty = true;
