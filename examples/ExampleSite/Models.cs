@@ -3,7 +3,6 @@
  * reference property, with an XHTML body and a content area of teasers, a teaser block, and the image
  * media type that migrated files become.
  */
-using System.ComponentModel.DataAnnotations;
 using EPiServer.Core;
 using EPiServer.DataAnnotations;
 using EPiServer.Web;
@@ -27,7 +26,6 @@ namespace ExampleSite
 
     public class TeaserBlock : BlockData
     {
-        [Required]
         public virtual string Heading { get; set; }
 
         [ImageVaultMigrationTo(nameof(ImageLink))]

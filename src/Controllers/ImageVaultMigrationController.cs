@@ -1,7 +1,7 @@
 /*
  * The add-on's start, called by the host: POST start binds MigrationSettings from the posted form and runs
  * the migration on a background task, answering at once; GET status returns the shared MigrationResult as
- * JSON; POST abort asks the running job to stop.
+ * JSON, enums by name; POST abort asks the running job to stop.
  */
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -31,7 +31,21 @@ namespace Brirazo.ImageVaultMigration.Controllers
         }
 
         [HttpGet("status")]
-        public IActionResult Status() => Json(migrationResult, StatusJsonOptions);
+        public IActionResult Status()
+        {
+            // The running job changes its lists while they are read; a read that meets a change is
+            // taken again.
+            for (var attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    return Content(JsonSerializer.Serialize(migrationResult, StatusJsonOptions), "application/json");
+                }
+                catch (InvalidOperationException) when (attempt < 10)
+                {
+                }
+            }
+        }
 
         [HttpPost("abort")]
         public IActionResult Abort()

@@ -1,9 +1,10 @@
 /*
  * Stand-in for the CMS: the content store, in memory. Content is kept per id and language (master language
  * first). Get hands out read-only copies; Save stores a copy, gives new content an id, publishes on
- * SaveAction.Publish, records the current principal as the one who saved it, and checks the model's
- * [Required] properties unless SaveAction.SkipValidation is set. The root page and the waste basket exist
- * from the start.
+ * SaveAction.Publish (one version is kept, so any other save leaves a draft unless forced over the current
+ * version), records the current principal as the one who saved it, and checks the model's [Required]
+ * properties unless SaveAction.SkipValidation is set. The root page and the waste basket exist from the
+ * start.
  */
 using System.ComponentModel.DataAnnotations;
 using System.Globalization;
@@ -120,18 +121,19 @@ namespace EPiServer
 
             lock (branchesById)
             {
-                if (ContentReference.IsNullOrEmpty(content.ContentLink))
+                var isNew = ContentReference.IsNullOrEmpty(content.ContentLink);
+                if (isNew)
                 {
                     lastId++;
                     content.ContentLink = content is PageData ? new PageReference(lastId) : new ContentReference(lastId);
-                    if (content is IVersionable created)
-                    {
-                        created.Status = VersionStatus.CheckedOut;
-                    }
                 }
-                if (content is IVersionable versionable && action.HasFlag(SaveAction.Publish))
+                if (content is IVersionable versionable)
                 {
-                    versionable.Status = VersionStatus.Published;
+                    // One version is kept: a save without Publish makes it a draft, unless it is forced
+                    // over the current version.
+                    versionable.Status = action.HasFlag(SaveAction.Publish) ? VersionStatus.Published
+                        : action.HasFlag(SaveAction.ForceCurrentVersion) && !isNew ? versionable.Status
+                        : VersionStatus.CheckedOut;
                 }
                 if (content is IChangeTrackable changeTrackable)
                 {
