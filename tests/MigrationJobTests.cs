@@ -66,7 +66,7 @@ namespace Brirazo.ImageVaultMigration.Tests
             var result = site.MigrateVault(dryRun: true);
 
             Assert.All(result.MigratedItems, x => Assert.Equal(ImageVaultMigrationResultType.DryRun, x.AssetMigrationResultType));
-            Assert.Equal(new[] { PropertyMigrationStatus.DryRun, PropertyMigrationStatus.DryRun }, result.MigratedItems.SelectMany(x => x.AssetUsages).Select(x => x.PropertyMigrationStatus));
+            Assert.All(result.MigratedItems, x => Assert.Equal(PropertyMigrationStatus.DryRun, Assert.Single(x.AssetUsages).PropertyMigrationStatus));
             Assert.Empty(site.Repository.GetChildren<TestImage>(site.Folder));
             var saved = site.Get<TestPage>(page);
             Assert.Null(saved.ImageLink);

@@ -65,11 +65,13 @@ namespace Brirazo.ImageVaultMigration.Tests
     {
         public const string MigrationUser = "migration-user";
         private readonly ServiceProvider services;
+        private readonly string dataFolder;
 
-        private TestSite(ImageVaultServer server, ServiceProvider services)
+        private TestSite(ImageVaultServer server, ServiceProvider services, string dataFolder)
         {
             Server = server;
             this.services = services;
+            this.dataFolder = dataFolder;
             Folder = Create<ContentFolder>(ContentReference.RootPage, f => f.Name = "Target");
         }
 
@@ -95,7 +97,7 @@ namespace Brirazo.ImageVaultMigration.Tests
                 ["Migration:MigrationUserName"] = MigrationUser
             }.Concat(settings.Select(s => KeyValuePair.Create(s.Key, s.Value)))).Build();
             var services = new ServiceCollection().AddLogging().AddCmsStandIn(typeof(TestSite).Assembly).AddImageVaultMigration(configuration);
-            return new TestSite(server, services.BuildServiceProvider());
+            return new TestSite(server, services.BuildServiceProvider(), data);
         }
 
         public ContentReference Create<T>(ContentReference parent, Action<T> init, bool publish = true) where T : IContent
@@ -127,6 +129,7 @@ namespace Brirazo.ImageVaultMigration.Tests
         {
             await services.DisposeAsync();
             await Server.DisposeAsync();
+            Directory.Delete(dataFolder, true);
         }
     }
 }

@@ -342,9 +342,9 @@ namespace Brirazo.ImageVaultMigration.PropertyUpdate
                     continue;
                 }
 
-                // Mapping values are target item ids. The matching migration result is found by
-                // NewFileId and receives the usage, so usages are tracked per migrated asset.
-                var migrationResult = _migrationResult.MigratedItems.FirstOrDefault(x => x.NewFileId == mappedTargetItemId);
+                // The matching migration result is found by its ImageVault id (a dry run maps every
+                // item to one placeholder id) and receives the usage, so usages are tracked per asset.
+                var migrationResult = _migrationResult.MigratedItems.FirstOrDefault(x => x.OriginalFileId == mediaId);
                 if (migrationResult == null)
                 {
                     _logger.LogInformation($"{_migrationResult.JobId} - XHtml: Migration result not found for mapped target {mappedTargetItemId} (mediaId={mediaId}) in {contextDescription} {originalPropertyDefinition.Name} on {parentContent.ContentLink}, skipping");
