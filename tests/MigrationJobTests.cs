@@ -47,6 +47,18 @@ namespace Brirazo.ImageVaultMigration.Tests
         }
 
         [Fact]
+        public async Task SkipAlreadyMappedProperties_KeepsAnXhtmlTargetThatHoldsAMigratedValue()
+        {
+            await using var site = await TestSite.StartAsync(new[] { 101 });
+            var page = site.Create<TestPage>(Root, p => { p.Intro = new XhtmlString(TestSite.ImageVaultImg(101)); p.NewIntro = new XhtmlString("<p>Edited</p>"); });
+
+            site.MigrateVault();
+
+            Assert.Equal(PropertyMigrationStatus.Skipped, Assert.Single(site.Item(101).AssetUsages).PropertyMigrationStatus);
+            Assert.Equal("<p>Edited</p>", site.Get<TestPage>(page).NewIntro.ToString());
+        }
+
+        [Fact]
         public async Task SelectedItemIds_MigrateOnlyTheSelectedItems()
         {
             await using var site = await TestSite.StartAsync(new[] { 101, 102, 103 });

@@ -31,6 +31,9 @@ namespace Brirazo.ImageVaultMigration.Tests
         public virtual ContentReference SecondImageLink { get; set; }
         [CultureSpecific]
         public virtual XhtmlString Body { get; set; }
+        [ImageVaultMigrationTo(nameof(NewIntro))]
+        public virtual XhtmlString Intro { get; set; }
+        public virtual XhtmlString NewIntro { get; set; }
         public virtual ImageBlock Hero { get; set; }
         public virtual IList<ImageBlock> Gallery { get; set; }
         public virtual ContentArea Blocks { get; set; }

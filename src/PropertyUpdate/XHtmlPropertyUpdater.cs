@@ -146,11 +146,13 @@ namespace Brirazo.ImageVaultMigration.PropertyUpdate
             // A count of zero covers two cases: no ImageVault tags, or tags found but none
             // migrated because they were unmapped, skipped or failed. Outside a dry run the
             // original value is still copied when a redirect target exists, so the target is not
-            // left empty. Usages already added to migration results stay there, but none are
+            // left empty, unless images were skipped because the target already holds a migrated
+            // value. Usages already added to migration results stay there, but none are
             // returned from here.
             if (result.MigratedImagesCount == 0)
             {
-                if (!settings.DryRun && updatedPropertyName != propertyDefinition.Name)
+                if (!settings.DryRun && updatedPropertyName != propertyDefinition.Name
+                    && !result.Usages.Any(x => x.PropertyMigrationStatus == PropertyMigrationStatus.Skipped))
                 {
                     _logger.LogInformation($"{_migrationResult.JobId} - XHtml: No ImageVault images in property {propertyDefinition.Name} on {parentContent.ContentLink}, copying value as-is to {updatedPropertyName}");
                     contentData.Property[updatedPropertyName].Value = xhtmlString;
