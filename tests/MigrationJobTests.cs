@@ -8,8 +8,12 @@ using Brirazo.ImageVaultMigration.Service;
 using EPiServer.Core;
 using EPiServer.DataAccess;
 using EPiServer.Security;
+using ImageVault.Client.Configuration;
+using ImageVault.Common.Data;
 using ImageVault.Common.Data.Effects;
 using ImageVault.EPiServer;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 using Xunit;
 
 namespace Brirazo.ImageVaultMigration.Tests
@@ -56,6 +60,28 @@ namespace Brirazo.ImageVaultMigration.Tests
 
             Assert.Equal(PropertyMigrationStatus.Skipped, Assert.Single(site.Item(101).AssetUsages).PropertyMigrationStatus);
             Assert.Equal("<p>Edited</p>", site.Get<TestPage>(page).NewIntro.ToString());
+        }
+
+        /// <summary>An ImageVault that answers at once, so that items migrated together overlap.</summary>
+        private sealed class InstantImageVault : IImageVaultSdkWrapper
+        {
+            public IList<Vault> GetVaults() => new List<Vault>();
+            public IEnumerable<ImageVaultMedia> GetMediaItems(int vaultId) => new List<ImageVaultMedia>();
+            public ImageVault.Common.Data.Media GetMedia(int id) => new ImageVault.Common.Data.Media { Id = id, Name = $"image{id}.png" };
+            public ImageVaultMedia GetMediaItem(int id, IList<Vault> vaults, IList<Effect> effects) => new ImageVaultMedia { Id = id };
+            public byte[] GetVersion(MediaReference media, Uri siteUrl) => Array.Empty<byte>();
+        }
+
+        [Fact]
+        public void ItemsMigratedAtTheSameTime_AreEachRecordedAndCounted()
+        {
+            var result = new MigrationResult();
+            var migrator = new ImageVaultMediaItemMigrator(Options.Create(new ImageVaultClientOptions()), new InstantImageVault(), result, null, NullLogger<ImageVaultMediaItemMigrator>.Instance);
+
+            Parallel.For(0, 500000, id => migrator.MigrateItem(TargetType.Cms, id, null, null, false, false, false, null));
+
+            Assert.Equal(500000, result.ProcessedImageVaultItemsCount);
+            Assert.Equal(500000, result.MigratedItems.Count);
         }
 
         [Fact]

@@ -62,20 +62,23 @@ namespace Brirazo.ImageVaultMigration.Service
                 logger.LogWarning($"{migrationResult.JobId} - Media item id={mediaItemId} not found in ImageVault");
                 // Add reports whether the id is new. Only the first miss for an id adds a result
                 // row, but every miss is still counted as processed below.
-                if (migrationResult.MissingMediaItemIds.Add(mediaItemId))
+                lock (migrationResult.Lock)
                 {
-                    ImageVaultMigrationResult missingItemResult = new()
+                    if (migrationResult.MissingMediaItemIds.Add(mediaItemId))
                     {
-                        FileName = $"Unknown (ID: {mediaItemId})",
-                        OriginalFileId = mediaItemId,
-                        OriginalFileLink = imageVaultClientOptions.Value.Url?.ToString() + "/organize/Items/" + mediaItemId.ToString(),
-                        AssetMigrationResultType = ImageVaultMigrationResultType.ImageVaultMediaFileMissing,
-                        ErrorMessage = $"Media item with ID {mediaItemId} not found in ImageVault"
-                    };
-                    migrationResult.MigratedItems.Add(missingItemResult);
+                        ImageVaultMigrationResult missingItemResult = new()
+                        {
+                            FileName = $"Unknown (ID: {mediaItemId})",
+                            OriginalFileId = mediaItemId,
+                            OriginalFileLink = imageVaultClientOptions.Value.Url?.ToString() + "/organize/Items/" + mediaItemId.ToString(),
+                            AssetMigrationResultType = ImageVaultMigrationResultType.ImageVaultMediaFileMissing,
+                            ErrorMessage = $"Media item with ID {mediaItemId} not found in ImageVault"
+                        };
+                        migrationResult.MigratedItems.Add(missingItemResult);
+                    }
+                    migrationResult.CurrentDateTime = DateTime.Now;
+                    migrationResult.ProcessedImageVaultItemsCount = migrationResult.ProcessedImageVaultItemsCount + 1;
                 }
-                migrationResult.CurrentDateTime = DateTime.Now;
-                migrationResult.ProcessedImageVaultItemsCount = migrationResult.ProcessedImageVaultItemsCount + 1;
                 return;
             }
 
@@ -101,9 +104,12 @@ namespace Brirazo.ImageVaultMigration.Service
                     AssetMigrationResultType = ImageVaultMigrationResultType.Exception,
                     ErrorMessage = "Failed to retrieve media item from ImageVault. Connection timeout."
                 };
-                migrationResult.MigratedItems.Add(connectionErrorResult);
-                migrationResult.CurrentDateTime = DateTime.Now;
-                migrationResult.ProcessedImageVaultItemsCount = migrationResult.ProcessedImageVaultItemsCount + 1;
+                lock (migrationResult.Lock)
+                {
+                    migrationResult.MigratedItems.Add(connectionErrorResult);
+                    migrationResult.CurrentDateTime = DateTime.Now;
+                    migrationResult.ProcessedImageVaultItemsCount = migrationResult.ProcessedImageVaultItemsCount + 1;
+                }
                 return;
             }
             ImageVaultMigrationResult migratedPreMetadata = new()
@@ -167,10 +173,13 @@ namespace Brirazo.ImageVaultMigration.Service
             }
 
             // Each path that reaches here adds exactly one result and one processed count,
-            // whatever the outcome.
-            migrationResult.MigratedItems.Add(migrated);
-            migrationResult.CurrentDateTime = DateTime.Now;
-            migrationResult.ProcessedImageVaultItemsCount = migrationResult.ProcessedImageVaultItemsCount + 1;
+            // whatever the outcome, under the shared result's Lock as the byte total is.
+            lock (migrationResult.Lock)
+            {
+                migrationResult.MigratedItems.Add(migrated);
+                migrationResult.CurrentDateTime = DateTime.Now;
+                migrationResult.ProcessedImageVaultItemsCount = migrationResult.ProcessedImageVaultItemsCount + 1;
+            }
         }
     }
 }
