@@ -200,5 +200,22 @@ namespace Brirazo.ImageVaultMigration.Tests
             Assert.Equal(new[] { "en", "sv" }, site.Item(102).AssetUsages.Select(x => x.Language));
             Assert.DoesNotContain(TestSite.ImageVaultImg(102), site.Repository.Get<TestPage>(page, swedish).Body.ToString());
         }
+
+        [Fact]
+        public async Task SharedBlockFollowedFromALanguageBranch_IsMigratedInThatLanguage()
+        {
+            await using var site = await TestSite.StartAsync(new[] { 102 });
+            var swedish = CultureInfo.GetCultureInfo("sv");
+            var shared = site.Create<ImageBlock>(site.Create<ContentFolder>(Root, x => x.Name = "Blocks"), x => { });
+            var swedishBlock = site.Repository.CreateLanguageBranch<ImageBlock>(shared, swedish);
+            swedishBlock.Caption = new XhtmlString(TestSite.ImageVaultImg(102));
+            site.Repository.Save(swedishBlock, SaveAction.Publish, AccessLevel.NoAccess);
+            var page = site.Create<TestPage>(Root, p => p.Blocks = new ContentArea { Items = { new ContentAreaItem { ContentLink = shared } } });
+            site.Repository.Save(site.Repository.CreateLanguageBranch<TestPage>(page, swedish), SaveAction.Publish, AccessLevel.NoAccess);
+
+            site.Migrate(new MigrationSettings { MigrateFromCMSNode = page, DryRun = false });
+
+            Assert.DoesNotContain(TestSite.ImageVaultImg(102), site.Repository.Get<ImageBlock>(shared, swedish).Caption.ToString());
+        }
     }
 }

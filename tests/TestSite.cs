@@ -44,6 +44,8 @@ namespace Brirazo.ImageVaultMigration.Tests
         [ImageVaultMigrationTo(nameof(ImageLink))]
         public virtual MediaReference Image { get; set; }
         public virtual ContentReference ImageLink { get; set; }
+        [CultureSpecific]
+        public virtual XhtmlString Caption { get; set; }
     }
 
     public class BrokenPage : PageData

@@ -384,7 +384,8 @@ namespace Brirazo.ImageVaultMigration.Service
 				var dependencies = _dependenciesResolver.GetLanguageAgnosticBlockDependencies(content).ToList();
 				foreach (var dependency in dependencies)
 				{
-					if (!_contentRepository.TryGet<IContent>(dependency, out var dependencyContent))
+					// Loaded in this content's language, so that branch of the dependency is migrated too.
+					if (!_contentRepository.TryGet<IContent>(dependency, localizableContent.Language, out var dependencyContent))
 					{
 						_logger.LogWarning($"{_migrationResult.JobId} Did not find dependency with contentLink = {dependency}");
 						continue;

@@ -20,6 +20,7 @@ namespace EPiServer
         T Get<T>(ContentReference contentLink);
         T Get<T>(ContentReference contentLink, CultureInfo language);
         bool TryGet<T>(ContentReference contentLink, out T content);
+        bool TryGet<T>(ContentReference contentLink, CultureInfo language, out T content);
         IEnumerable<T> GetChildren<T>(ContentReference contentLink);
         IEnumerable<ContentReference> GetDescendents(ContentReference contentLink);
         IEnumerable<T> GetLanguageBranches<T>(ContentReference contentLink);
@@ -58,9 +59,12 @@ namespace EPiServer
             return content is T typed ? typed : throw new InvalidCastException($"Content {contentLink} is a {content.GetType().Name}, not a {typeof(T).Name}");
         }
 
-        public bool TryGet<T>(ContentReference contentLink, out T content)
+        public bool TryGet<T>(ContentReference contentLink, out T content) => TryGet(contentLink, null, out content);
+
+        /// <summary>Gets the branch in the language given, or the master branch when there is no such branch.</summary>
+        public bool TryGet<T>(ContentReference contentLink, CultureInfo language, out T content)
         {
-            var found = Find(contentLink, null);
+            var found = Find(contentLink, language) ?? Find(contentLink, null);
             content = found is T typed ? typed : default;
             return found is T;
         }
