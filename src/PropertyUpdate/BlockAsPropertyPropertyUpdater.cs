@@ -63,17 +63,16 @@ namespace Brirazo.ImageVaultMigration.PropertyUpdate
 			var propertyMigrators = _serviceProvider.GetServices<IPropertyUpdater>().ToList();
 			foreach (var imageVaultProperty in contentType.Properties)
 			{
+				// A block or list of blocks that is not language-specific is migrated on the master
+				// branch only.
+				if (!imageVaultProperty.LanguageSpecific && !parentContent.IsMasterLanguageBranch())
+				{
+					// if not language specific, only migrate master language branch
+					continue;
+				}
+
 				if (imageVaultProperty.Kind == PropertyDefinitionKind.List)
 				{
-					// Only list properties get this check: a list that is not language-specific is
-					// migrated on the master branch only, while a single block property is visited
-					// on every branch.
-					if (!imageVaultProperty.LanguageSpecific && !parentContent.IsMasterLanguageBranch())
-					{
-						// if not language specific, only migrate master language branch
-						continue;
-					}
-
 					var blocks = contentData.GetPropertyValue<IEnumerable<BlockData>>(imageVaultProperty.Name);
 					if (blocks == null)
 					{
