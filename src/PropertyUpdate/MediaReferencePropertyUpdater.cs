@@ -119,7 +119,7 @@ namespace Brirazo.ImageVaultMigration.PropertyUpdate
                     if (mappings.TryGetValue(originalValue.Id, out var mappedTargetItemId) == false)
                     {
                         // On-demand: if called from CMS with MigrateFromCMSNode configured, but referenced media isn't in the file mapping yet
-                        if (settings.MigrateFromCMSNode != (ContentReference)null)
+                        if (settings.MigrateFromCMSNode != null)
                         {
                             logger.LogInformation($"{migrationResult.JobId} - On-demand migrating media id={originalValue.Id} for content {contentReference} property {propertyDefinition.Name}");
 

@@ -13,16 +13,16 @@ namespace Brirazo.ImageVaultMigration.Service
     {
         public static ExtendedVersionStatus GetCalculatedStatus(this IContent content)
         {
-            if (((content as IVersionable) is not IVersionable versionable)) { return ExtendedVersionStatus.Published; }
+            if (content is not IVersionable versionable) { return ExtendedVersionStatus.Published; }
             if (versionable.HasExpired()) { return ExtendedVersionStatus.Expired; }
             return (ExtendedVersionStatus)versionable.Status;
         }
         public static bool HasExpired(this IVersionable content)
         {
-            if ((content.Status != EPiServer.Core.VersionStatus.Published)) { return false; }
+            if (content.Status != VersionStatus.Published) { return false; }
             // A null StopPublish becomes DateTime.MaxValue, so content with no stop time never
             // expires.
-            return ((content.StopPublish ?? DateTime.MaxValue) < DateTime.Now);
+            return (content.StopPublish ?? DateTime.MaxValue) < DateTime.Now;
         }
     }
 }

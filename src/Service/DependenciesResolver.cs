@@ -24,14 +24,14 @@ namespace Brirazo.ImageVaultMigration.Service
         }
         public IEnumerable<ContentReference> GetLanguageAgnosticBlockDependencies(IContent content)
         {
-            if (((content as BlockData) is null) && ((content as PageData) is null))
+            if (content is not BlockData && content is not PageData)
             {
                 return Array.Empty<ContentReference>();
             }
             IEnumerable<ContentReference> contentDependencies = GetBlockDependencies(content);
             // A master language version needs no second lookup, so only its own links are
             // returned.
-            if (((EPiServer.Cms.Shell.IContentExtensions.IsMasterLanguageBranch(content) ? 1 : 0) != 0))
+            if (content.IsMasterLanguageBranch())
             {
                 return contentDependencies;
             }
@@ -49,7 +49,7 @@ namespace Brirazo.ImageVaultMigration.Service
             // Keeps image-reference links whose target is not a PageReference and strips their
             // version numbers so that versions of one item compare equal. It then drops empty
             // references.
-            return contentSoftLinkIndexer.GetLinks(content).Where(x => ((x.SoftLinkType == ReferenceType.ImageReference) && !((x.ReferencedContentLink as PageReference) is PageReference))).Select(x => x.ReferencedContentLink.ToReferenceWithoutVersion()).Where(x => (x != ContentReference.EmptyReference));
+            return contentSoftLinkIndexer.GetLinks(content).Where(x => x.SoftLinkType == ReferenceType.ImageReference && x.ReferencedContentLink is not PageReference).Select(x => x.ReferencedContentLink.ToReferenceWithoutVersion()).Where(x => x != ContentReference.EmptyReference);
         }
     }
 }
