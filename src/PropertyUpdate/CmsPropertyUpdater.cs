@@ -121,12 +121,10 @@ namespace Brirazo.ImageVaultMigration.PropertyUpdate
                 {
                     // For example, a second property with the same crop on the same image finds
                     // the file made for the first one and gets its link with status Skipped.
-                    var skip = $"{migrationResult.JobId} - We already have a file with the same name {alreadyCreatedItem.Name} in folder {folderForEffectsMedia.Name} ({folderForEffectsMedia.ContentLink})";
-
                     return new UpdatePropertyResult
                     {
                         ContentReference = alreadyCreatedItem.ContentLink,
-                        Message = skip,
+                        Message = $"{migrationResult.JobId} - We already have a file with the same name {alreadyCreatedItem.Name} in folder {folderForEffectsMedia.Name} ({folderForEffectsMedia.ContentLink})",
                         PropertyMigrationStatus = PropertyMigrationStatus.Skipped
                     };
                 }

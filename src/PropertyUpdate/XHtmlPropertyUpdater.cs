@@ -513,9 +513,9 @@ namespace Brirazo.ImageVaultMigration.PropertyUpdate
         /// </summary>
         private void SaveUpdatedProperty<T>(ContentData contentData, string propertyDefinitionName, T updatedValue, List<ImageVaultAssetUsage> usages)
         {
-            if (usages.Where(x => x.PropertyMigrationStatus == PropertyMigrationStatus.DryRun
-                                  || x.PropertyMigrationStatus == PropertyMigrationStatus.Success
-                                  || x.PropertyMigrationStatus == PropertyMigrationStatus.Skipped).ToList().Any())
+            if (usages.Any(x => x.PropertyMigrationStatus == PropertyMigrationStatus.DryRun
+                                || x.PropertyMigrationStatus == PropertyMigrationStatus.Success
+                                || x.PropertyMigrationStatus == PropertyMigrationStatus.Skipped))
             {
                 contentData.Property[propertyDefinitionName].Value = updatedValue;
             }

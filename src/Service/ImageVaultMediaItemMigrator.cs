@@ -77,7 +77,7 @@ namespace Brirazo.ImageVaultMigration.Service
                         migrationResult.MigratedItems.Add(missingItemResult);
                     }
                     migrationResult.CurrentDateTime = DateTime.Now;
-                    migrationResult.ProcessedImageVaultItemsCount = migrationResult.ProcessedImageVaultItemsCount + 1;
+                    migrationResult.ProcessedImageVaultItemsCount++;
                 }
                 return;
             }
@@ -108,11 +108,11 @@ namespace Brirazo.ImageVaultMigration.Service
                 {
                     migrationResult.MigratedItems.Add(connectionErrorResult);
                     migrationResult.CurrentDateTime = DateTime.Now;
-                    migrationResult.ProcessedImageVaultItemsCount = migrationResult.ProcessedImageVaultItemsCount + 1;
+                    migrationResult.ProcessedImageVaultItemsCount++;
                 }
                 return;
             }
-            ImageVaultMigrationResult migratedPreMetadata = new()
+            ImageVaultMigrationResult migrated = new()
             {
                 FileName = media.Name,
                 OriginalFileId = media.Id,
@@ -120,8 +120,7 @@ namespace Brirazo.ImageVaultMigration.Service
             };
             // Metadata comes from the detailed item fetched above, not from the basic media
             // lookup.
-            migratedPreMetadata.Metadata = mediaItem.Metadata;
-            var migrated = migratedPreMetadata;
+            migrated.Metadata = mediaItem.Metadata;
             if (hasMappedProperty)
             {
                 // A dry run uploads nothing. It records the root page's reference string as both
@@ -161,7 +160,7 @@ namespace Brirazo.ImageVaultMigration.Service
                         migrated.AssetMigrationResultType = ImageVaultMigrationResultType.Exception;
                         // Exception.ToString includes the type and stack trace, so the stored
                         // message holds the full failure detail.
-                        migrated.ErrorMessage = $"Could not upload media to {targetType}. " + e?.ToString();
+                        migrated.ErrorMessage = $"Could not upload media to {targetType}. " + e;
                     }
                 }
             }
@@ -178,7 +177,7 @@ namespace Brirazo.ImageVaultMigration.Service
             {
                 migrationResult.MigratedItems.Add(migrated);
                 migrationResult.CurrentDateTime = DateTime.Now;
-                migrationResult.ProcessedImageVaultItemsCount = migrationResult.ProcessedImageVaultItemsCount + 1;
+                migrationResult.ProcessedImageVaultItemsCount++;
             }
         }
     }
