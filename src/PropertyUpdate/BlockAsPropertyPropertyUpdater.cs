@@ -50,8 +50,8 @@ namespace Brirazo.ImageVaultMigration.PropertyUpdate
 		{
 			// Looked up by content type id; a type with no block properties returns an empty
 			// result before any logging.
-			var contentType = _imageVaultPropertyScanner.GetBlockAsProperties(contentData.ContentTypeID);
-			if (!contentType.Properties.Any())
+			var contentTypeWithProperties = _imageVaultPropertyScanner.GetBlockAsProperties(contentData.ContentTypeID);
+			if (!contentTypeWithProperties.Properties.Any())
 			{
 				return PropertyUpdaterResult.Empty();
 			}
@@ -61,7 +61,7 @@ namespace Brirazo.ImageVaultMigration.PropertyUpdate
 			// Resolved from the provider on each call, not through the constructor, so the list
 			// can include this updater without a circular constructor dependency.
 			var propertyMigrators = _serviceProvider.GetServices<IPropertyUpdater>().ToList();
-			foreach (var imageVaultProperty in contentType.Properties)
+			foreach (var imageVaultProperty in contentTypeWithProperties.Properties)
 			{
 				// A block or list of blocks that is not language-specific is migrated on the master
 				// branch only.

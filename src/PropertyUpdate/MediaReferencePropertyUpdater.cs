@@ -156,11 +156,11 @@ namespace Brirazo.ImageVaultMigration.PropertyUpdate
                     }
 
                     // If we have just migrated the media item, it should be in the migration result;
-                    var purpose = migrationResult.MigratedItems.FirstOrDefault(x => x.OriginalFileId == originalValue.Id);
+                    var migratedItem = migrationResult.MigratedItems.FirstOrDefault(x => x.OriginalFileId == originalValue.Id);
 
                     // Matched by OriginalFileId; if several results share the id, the first one is
                     // used.
-                    if (purpose == null)
+                    if (migratedItem == null)
                     {
                         logger.LogWarning($"{migrationResult.JobId} - Migration result not found for mapped (media id={originalValue.Id}) on {contentReference}");
                         continue;
@@ -183,7 +183,7 @@ namespace Brirazo.ImageVaultMigration.PropertyUpdate
                         PropertyType = PropertyUsageType.MediaReference
                     };
 
-                    purpose.AddUsage(usage);
+                    migratedItem.AddUsage(usage);
                     usages.Add(usage);
 
                     // We can skip properties we don't care about. By doing this we get the count also between runs.
@@ -217,7 +217,7 @@ namespace Brirazo.ImageVaultMigration.PropertyUpdate
                         var updatedReference = cmsPropertyUpdater.GetUpdatedMediaReference(
                             targetType: settings.TargetType,
                             originalValue: originalValue,
-                            existingItem: purpose,
+                            existingItem: migratedItem,
                             folderId: settings.FolderId,
                             effects: effects,
                             vaults: vaults
@@ -248,8 +248,8 @@ namespace Brirazo.ImageVaultMigration.PropertyUpdate
                         // affects every usage of that asset, while this usage keeps its default
                         // status.
                         logger.LogError(ex, $"{migrationResult.JobId} - Error updating property {propertyDefinition.Name} on {contentReference}");
-                        purpose.ErrorMessage = ex.ToString();
-                        purpose.AssetMigrationResultType = ImageVaultMigrationResultType.Exception;
+                        migratedItem.ErrorMessage = ex.ToString();
+                        migratedItem.AssetMigrationResultType = ImageVaultMigrationResultType.Exception;
                     }
                 }
             }

@@ -227,16 +227,16 @@ namespace Brirazo.ImageVaultMigration.Service
 						if (_migrationOptions.Value.VerboseMode)
 							Thread.Sleep(50);
 
-						//Find languagebrances to log
+						//Find language branches to log
 						var allLanguageBranchValues = allLanguageBranches.Select(x => x.LanguageBranch()).ToList();
 						if (allLanguageBranchValues.Any())
 						{
 							_logger.LogInformation($"{_migrationResult.JobId} - Found the following language branches content with contentLink = {reference}, branches = {string.Join(", ", allLanguageBranchValues)}");
 						}
 
-						foreach (var languageBranche in allLanguageBranches)
+						foreach (var languageBranch in allLanguageBranches)
 						{
-							ProcessContent(languageBranche, settings, _migrationResult.Mappings, vaults);
+							ProcessContent(languageBranch, settings, _migrationResult.Mappings, vaults);
 							if (_migrationOptions.Value.VerboseMode)
 								Thread.Sleep(500);
 						}
