@@ -63,8 +63,6 @@ namespace Brirazo.ImageVaultMigration.PropertyUpdate
 			var propertyMigrators = _serviceProvider.GetServices<IPropertyUpdater>().ToList();
 			foreach (var imageVaultProperty in contentTypeWithProperties.Properties)
 			{
-				// A block or list of blocks that is not language-specific is migrated on the master
-				// branch only.
 				if (!imageVaultProperty.LanguageSpecific && !parentContent.IsMasterLanguageBranch())
 				{
 					// if not language specific, only migrate master language branch

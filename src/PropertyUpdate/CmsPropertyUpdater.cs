@@ -29,7 +29,6 @@ namespace Brirazo.ImageVaultMigration.PropertyUpdate
     /// https://docs.imagevault.se/client/3rd-party/albelli/implementation_guide_sample_epi_media
     /// https://docs.imagevault.se/client/thinmedia/thin_media_macro
     /// https://docs.imagevault.se/client/3rd-party/albelli-csharp/implementation_guide_full_sample_episerver10_long
-    /// https://docs.imagevault.se/client/3rd-party/albelli-csharp/implementation_guide_full_sample_episerver10_long
     /// https://docs.imagevault.se/client/examples/change-picture-without-altering-property/episerver_change_picture_less_api_v11
     /// </summary>
     public class CmsPropertyUpdater

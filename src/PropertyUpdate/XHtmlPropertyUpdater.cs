@@ -41,7 +41,7 @@ namespace Brirazo.ImageVaultMigration.PropertyUpdate
         ILogger<XHtmlPropertyUpdater> _logger;
 
         /// <summary>Attribute name carrying the ImageVault media id on img tags in XHtml.</summary>
-        public const string DataMediaIDAttribute = "data-mediaid";
+        public const string DataMediaIDAttribute = XhtmlImageVaultScanner.DataMediaIdAttribute;
 
         public XHtmlPropertyUpdater(
             MigrationResult migrationResult,
