@@ -8,10 +8,6 @@ namespace ImageVault.EPiServer
 {
     public class PropertyMedia : PropertyData
     {
-        public PropertyMedia()
-        {
-        }
-
         public override Type PropertyValueType => typeof(MediaReference);
     }
 }
